@@ -92,15 +92,14 @@ public class DinamoHsm
     {
         if (text.IsNull)
             return new SqlString(null);
-        // This limit counts characters, not bytes. Non-ASCII text can encode to more than 100
-        // UTF-8 bytes, but it still fits inside the 200-byte buffer, because 100 characters take
-        // at most 300 bytes only when they lie outside the BMP.
+        // This limit counts characters, not bytes. Non-ASCII text can encode to more than the
+        // 200-byte buffer (up to 3 bytes a character), and encryptRSABinary refuses that.
         if (text.Value.Length > MaxLenRSAEncrypt)
             throw new ArgumentException(string.Format("Text is {0}. It could not be larger than {1}", text.Value.Length, MaxLenRSAEncrypt));
         // The input is zero-padded to a fixed 200 bytes so every encoded block has the same size.
         // DecryptRSAText strips these trailing zeros.
-        byte[] data = new byte[RSAEncrypBufferMaxSize];
         byte[] txtData = Encoding.UTF8.GetBytes(text.Value);
+        byte[] data = new byte[Math.Max(RSAEncrypBufferMaxSize, txtData.Length)];
         for (int i = 0; i < txtData.Length; i++)
             data[i] = txtData[i];
         return new SqlString(Convert.ToBase64String(encryptRSABinary(keyId, data)));

@@ -69,6 +69,7 @@ public class DinamoHsmTests
     public void RsaSizeRules()
     {
         Assert.Throws<ArgumentException>(() => DinamoHsm.EncryptRSAText(Key, new SqlString(new string('a', DinamoHsm.MaxLenRSAEncrypt + 1))));
+        Assert.Throws<ArgumentException>(() => DinamoHsm.EncryptRSAText(Key, new SqlString(new string('\u20ac', DinamoHsm.MaxLenRSAEncrypt))));
         var shortBlock = new SqlString(Convert.ToBase64String(new byte[DinamoHsm.RSADecrypBufferSize - 1]));
         Assert.Throws<ArgumentException>(() => DinamoHsm.DecryptRSAText(Key, shortBlock));
     }
