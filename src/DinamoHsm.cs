@@ -32,7 +32,7 @@ public class DinamoHsm
     public const string HsmConfigFileConst = "HsmConfigFile";
     /// <summary>
     /// Filled once by readConfig and reused while the static state lives. A config file that yields
-    /// no valid lines leaves this empty, so the file is read again on the next call.
+    /// no valid lines, or fails to read, leaves this empty, so the file is read again on the next call.
     /// </summary>
     public static List<User> Users = new List<User>();
     public const string DefaultHsmPassword = "12345678";
@@ -64,14 +64,17 @@ public class DinamoHsm
         var user = getUser();
         var dinamo = new DinamoClient();
         dinamo.Connect(HsmAddress, user.HsmId, user.HsmPassword);
-
-        // Only the SHA-256 digest goes to the module, and DHSM_HASH_SHA256 must match the
-        // algorithm used here.
-        byte[] bdata = System.Security.Cryptography.SHA256.Create().ComputeHash(data);
-        var ret = dinamo.SignHash(keyId.Value, bdata, DinamoClient.HASH_ALG.DHSM_HASH_SHA256);
-
-        dinamo.Disconnect();
-        return ret;
+        try
+        {
+            // Only the SHA-256 digest goes to the module, and DHSM_HASH_SHA256 must match the
+            // algorithm used here.
+            byte[] bdata = System.Security.Cryptography.SHA256.Create().ComputeHash(data);
+            return dinamo.SignHash(keyId.Value, bdata, DinamoClient.HASH_ALG.DHSM_HASH_SHA256);
+        }
+        finally
+        {
+            dinamo.Disconnect();
+        }
     }
     #endregion
 
@@ -166,9 +169,14 @@ public class DinamoHsm
             throw new Exception(HsmAddressConst + " Machine environment variable not found");
         var dinamo = new DinamoClient();
         dinamo.Connect(address, user.HsmId, user.HsmPassword);
-        var ret = dinamo.DecryptDefault(keyId.Value, data);
-        dinamo.Disconnect();
-        return ret;
+        try
+        {
+            return dinamo.DecryptDefault(keyId.Value, data);
+        }
+        finally
+        {
+            dinamo.Disconnect();
+        }
     }
 
 
@@ -186,9 +194,14 @@ public class DinamoHsm
         var dinamo = new DinamoClient();
 
         dinamo.Connect(HsmAddress, user.HsmId, user.HsmPassword);
-        var ret = dinamo.KEKDecode(keyId.Value, data);
-        dinamo.Disconnect();
-        return ret;
+        try
+        {
+            return dinamo.KEKDecode(keyId.Value, data);
+        }
+        finally
+        {
+            dinamo.Disconnect();
+        }
     }
 
     private static byte[] encryptBinary(SqlString keyId, byte[] data)
@@ -201,9 +214,14 @@ public class DinamoHsm
         var dinamo = new DinamoClient();
 
         dinamo.Connect(HsmAddress, user.HsmId, user.HsmPassword);
-        var ret = dinamo.EncryptDefault(keyId.Value, data);
-        dinamo.Disconnect();
-        return ret;
+        try
+        {
+            return dinamo.EncryptDefault(keyId.Value, data);
+        }
+        finally
+        {
+            dinamo.Disconnect();
+        }
     }
 
     private static byte[] encryptRSABinary(SqlString keyId, byte[] data)
@@ -219,9 +237,14 @@ public class DinamoHsm
         var user = getUser();
 
         dinamo.Connect(HsmAddress, user.HsmId, user.HsmPassword);
-        var ret = dinamo.KEKEncode(keyId.Value, data);
-        dinamo.Disconnect();
-        return ret;
+        try
+        {
+            return dinamo.KEKEncode(keyId.Value, data);
+        }
+        finally
+        {
+            dinamo.Disconnect();
+        }
     }
 
     private static void log(string message)
@@ -275,6 +298,7 @@ public class DinamoHsm
     /// Every setting comes from machine-level environment variables. The address and log path are
     /// cached after the first successful read, and they are re-read only while blank.
     /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     private static void readConfig()
     {
         if (string.IsNullOrWhiteSpace(HsmAddress))
@@ -328,7 +352,8 @@ public class DinamoHsm
             catch (Exception exp)
             {
                 // Any parse or decrypt failure is logged with full detail. The caller only sees
-                // the file name, and the users added before the failure stay in the list.
+                // the file name, and the list is emptied so that the next call reads the file again.
+                Users.Clear();
                 log(exp.ToString());
                 throw new Exception("Error on " + configFile + " config file.");
             }
