@@ -68,8 +68,8 @@ public class DinamoHsm
         {
             // Only the SHA-256 digest goes to the module, and DHSM_HASH_SHA256 must match the
             // algorithm used here.
-            byte[] bdata = System.Security.Cryptography.SHA256.Create().ComputeHash(data);
-            return dinamo.SignHash(keyId.Value, bdata, DinamoClient.HASH_ALG.DHSM_HASH_SHA256);
+            byte[] hash = System.Security.Cryptography.SHA256.Create().ComputeHash(data);
+            return dinamo.SignHash(keyId.Value, hash, DinamoClient.HASH_ALG.DHSM_HASH_SHA256);
         }
         finally
         {

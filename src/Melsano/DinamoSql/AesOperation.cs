@@ -58,7 +58,7 @@ namespace Melsano.DinamoSql
             user = user.PadRight(16, '0').Substring(0, 16);
             byte[] userBuffer = Encoding.UTF8.GetBytes(user);
 
-            byte[] cipherTextbBuffer = Convert.FromBase64String(cipherText);
+            byte[] cipherTextBuffer = Convert.FromBase64String(cipherText);
 
             // Create an Aes object  
             // with the specified key and IV.
@@ -67,7 +67,7 @@ namespace Melsano.DinamoSql
                 aesAlg.Key = Encoding.UTF8.GetBytes(key);
                 aesAlg.IV = userBuffer;
                 var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
-                using (MemoryStream msDecrypt = new MemoryStream(cipherTextbBuffer))
+                using (MemoryStream msDecrypt = new MemoryStream(cipherTextBuffer))
                 {
                     using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                     {
