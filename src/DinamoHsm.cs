@@ -187,7 +187,7 @@ public class DinamoHsm
         // The cipher block must be exactly 256 bytes, which is the output size of a 2048-bit RSA
         // key (2048 / 8).
         if (data.Length != RSADecrypBufferSize)
-            throw new ArgumentException(string.Format("Length of {0} is {1} bytes. It must be {2} bytes", "data", data.Length, RSADecrypBufferSize));
+            throw new ArgumentException(string.Format("Length of {0} is {1} bytes. It must be {2} bytes", nameof(data), data.Length, RSADecrypBufferSize));
 
         readConfig();
         var user = getUser();
@@ -229,7 +229,7 @@ public class DinamoHsm
         if (keyId.IsNull)
             throw new ArgumentNullException("keyId");
         if (data.Length > RSAEncrypBufferMaxSize)
-            throw new ArgumentException(string.Format("Length of {0} is {1}. It must be less than {2}", "data", data.Length, RSAEncrypBufferMaxSize));
+            throw new ArgumentException(string.Format("Length of {0} is {1}. It must be less than {2}", nameof(data), data.Length, RSAEncrypBufferMaxSize));
 
 
         readConfig();
